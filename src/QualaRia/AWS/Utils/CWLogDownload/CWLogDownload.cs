@@ -121,7 +121,7 @@ namespace QualaRia.AWS.Utils
             //Wait for all threads to finish download.
             while (m_workerCount != 0)
             {
-                Thread.Sleep(5000);
+                Thread.Sleep(m_taskWaitTimeMS);
             }
         }
 
