@@ -52,8 +52,11 @@ namespace QualaRia.AWS.Utils.Tests
             var output = Run(Group, "2024-05-01", "2024-05-07", m_folder);
 
             Assert.Contains("Skipping downloading logs for 2024/05/09/[$LATEST]5a93b0,", output);
-            Assert.EndsWith("2 logs have been downloaded." + Environment.NewLine, output);
-            Assert.Equal(new[] { "2024-05-02-[$LATEST]8f2c1a", "2024-05-05-[$LATEST]d04e77" }, Files());
+            Assert.EndsWith("3 logs have been downloaded." + Environment.NewLine, output);
+            Assert.Equal(new[] { "2024-04-30-[$LATEST]3b61e9", "2024-05-02-[$LATEST]8f2c1a", "2024-05-05-[$LATEST]d04e77" }, Files());
+            // A stream that begins before the range and ends after it keeps only its events in the range.
+            Assert.Equal(new[] { $"{new DateTime(2024, 5, 1, 0, 0, 1)}, END RequestId: 7d15" },
+                File.ReadAllLines(Path.Combine(m_folder, "2024-04-30-[$LATEST]3b61e9")));
             Assert.Equal(new[]
             {
                 $"{new DateTime(2024, 5, 2, 9, 15, 0)}, START RequestId: 41b7",
@@ -87,9 +90,9 @@ namespace QualaRia.AWS.Utils.Tests
             using (var tool = new CWLogDownload(Group, new DateTime(2024, 5, 1), new DateTime(2024, 5, 7), m_folder, 3, 100))
             {
                 tool.Download();
-                Assert.Equal(2, tool.DownloadFileCount);
+                Assert.Equal(3, tool.DownloadFileCount);
             }
-            Assert.Equal(2, Files().Length);
+            Assert.Equal(3, Files().Length);
         }
     }
 }

@@ -64,8 +64,8 @@ namespace QualaRia.AWS.Utils
                     // Wait for a thread to be available 
                     m_threadCount.WaitOne();
 
-                    // Ignore the log streams which are not within the date range
-                    if (ls.FirstEventTimestamp >= StartDateTime && ls.LastEventTimestamp <= EndDateTime)
+                    // Ignore the log streams which end before or begin after the date range
+                    if (ls.LastEventTimestamp >= StartDateTime && ls.FirstEventTimestamp <= EndDateTime)
                     {
                         Console.WriteLine("Downloading logs for {0}.", ls.LogStreamName);
                         outFilePath = Path.Combine(DownloadLocation, GetSanitisedFilename(ls.LogStreamName));
