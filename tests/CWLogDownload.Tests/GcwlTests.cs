@@ -85,6 +85,15 @@ namespace QualaRia.AWS.Utils.Tests
         }
 
         [Fact]
+        public void DownloadErrorIsReportedForItsStream()
+        {
+            var output = Run(Group, "2024-05-01", "2024-05-07", Path.Combine(m_folder, "missing"));
+
+            Assert.Contains("Error downloading logs for 2024/05/02/[$LATEST]8f2c1a: Could not find a part of the path", output);
+            Assert.EndsWith("0 logs have been downloaded." + Environment.NewLine, output);
+        }
+
+        [Fact]
         public void SeveralThreadsDownloadTheStreamsInRange()
         {
             using (var tool = new CWLogDownload(Group, new DateTime(2024, 5, 1), new DateTime(2024, 5, 7), m_folder, 3, 100))

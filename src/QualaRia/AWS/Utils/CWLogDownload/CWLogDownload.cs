@@ -90,6 +90,15 @@ namespace QualaRia.AWS.Utils
                             catch (ThreadInterruptedException)
                             {
                             }
+                            catch (Exception e)
+                            {
+                                // Report the failed stream and leave no partial file behind.
+                                Console.WriteLine("Error downloading logs for {0}: {1}", ls.LogStreamName, e.Message);
+                                if (File.Exists(outFilePath))
+                                {
+                                    File.Delete(outFilePath);
+                                }
+                            }
                             finally
                             {
                                 // Always release the semaphore
