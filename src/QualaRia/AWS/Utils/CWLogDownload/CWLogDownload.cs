@@ -59,16 +59,15 @@ namespace QualaRia.AWS.Utils
                 foreach (var logStream in response.LogStreams)
                 {
                     string outFilePath;
-                    var ls = logStream;
 
                     // Wait for a thread to be available 
                     m_threadCount.WaitOne();
 
                     // Ignore the log streams which end before or begin after the date range
-                    if (ls.LastEventTimestamp >= StartDateTime && ls.FirstEventTimestamp <= EndDateTime)
+                    if (logStream.LastEventTimestamp >= StartDateTime && logStream.FirstEventTimestamp <= EndDateTime)
                     {
-                        Console.WriteLine("Downloading logs for {0}.", ls.LogStreamName);
-                        outFilePath = Path.Combine(DownloadLocation, GetSanitisedFilename(ls.LogStreamName));
+                        Console.WriteLine("Downloading logs for {0}.", logStream.LogStreamName);
+                        outFilePath = Path.Combine(DownloadLocation, GetSanitisedFilename(logStream.LogStreamName));
 
                         // Update the Thread count
                         Interlocked.Increment(ref m_workerCount);
@@ -82,7 +81,7 @@ namespace QualaRia.AWS.Utils
                                 m_threadCount.WaitOne();
 
                                 // Do the download operation in background.
-                                DownloadLogsFromStream(ls.LogStreamName, outFilePath);
+                                DownloadLogsFromStream(logStream.LogStreamName, outFilePath);
 
                                 Console.WriteLine("Wrote file {0}.", outFilePath);
                                 Interlocked.Increment(ref m_downloadedCount);
@@ -93,7 +92,7 @@ namespace QualaRia.AWS.Utils
                             catch (Exception e)
                             {
                                 // Report the failed stream and leave no partial file behind.
-                                Console.WriteLine("Error downloading logs for {0}: {1}", ls.LogStreamName, e.Message);
+                                Console.WriteLine("Error downloading logs for {0}: {1}", logStream.LogStreamName, e.Message);
                                 if (File.Exists(outFilePath))
                                 {
                                     File.Delete(outFilePath);
@@ -111,7 +110,7 @@ namespace QualaRia.AWS.Utils
                     else
                     {
                         Console.WriteLine("Skipping downloading logs for {0}, FirstEventTimestamp: {1}, LastEventTimestamp: {2}.",
-                            ls.LogStreamName, ls.FirstEventTimestamp, ls.LastEventTimestamp);
+                            logStream.LogStreamName, logStream.FirstEventTimestamp, logStream.LastEventTimestamp);
                     }
 
                     m_threadCount.Release();
